@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using static System.Environment;
 using static System.Math;
 using Crc32 = DORVINIX.SAT.FwUpdateApi.Crc32;
@@ -102,8 +103,6 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
         private void WriteComment(MetaData metaData, bool fossaVersion)
         {
             // A fixed 1024-char block; unused chars remain '\0', which the reader trims.
-            // BinaryWriter encodes chars as UTF-8 by default, so non-ASCII text can make this
-            // block longer than 1024 bytes.
             var comment = new char[ImageCommentLength];
             // Appends to the metadata object, so calling this twice on the same object adds a
             // second newline.
@@ -127,7 +126,7 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
                 }
             }
 
-            _writer.Write(comment);
+            _writer.Write(Encoding.ASCII.GetBytes(comment));
         }
 
         private string ImageComment(MetaData metaData, ImageInformation imageInformation)

@@ -211,5 +211,15 @@ namespace FirmwarePackageApi.Tests
             using var stopped = Read(Build(Description(6, "x", HiEntry, missing, RfEntry), files));
             Assert.Equal(new[] { FirmwarePackageImageType.HIFirmware }, stopped.Images.Keys);
         }
+
+        [Fact]
+        public void NonAsciiCommentKeepsThePackageReadable()
+        {
+            using var reader = Read(Build(Description(5, "Prüfung ©", HiEntry, RfEntry), HiAndRf));
+
+            Assert.StartsWith("Pr", reader.Header.Commentary);
+            Assert.Contains("fung ", reader.Header.Commentary);
+            Assert.Equal(2, reader.Images.Count);
+        }
     }
 }
