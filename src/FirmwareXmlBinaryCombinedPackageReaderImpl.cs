@@ -31,10 +31,8 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
                         imageInformationItem.ImageFile = Path.GetFileName(outStream.Name);
                     }
                 }
-                else
-                {
-                    imageInformationItem.ImageSize = GetImageSize(imageInformationItem, getBinaryStreamFunc);
-                }
+
+                imageInformationItem.ImageSize = GetImageSize(imageInformationItem, getBinaryStreamFunc);
             }
 
             return metaData;

@@ -135,6 +135,7 @@ namespace FirmwarePackageApi.Tests
                 Assert.Equal(40u, metaData.ImageInformations[0].ImageSize);
                 Assert.Equal(3u, metaData.ImageInformations[1].ImageSize);
                 Assert.Equal(Path.GetFileName(gattPath), metaData.ImageInformations[2].ImageFile);
+                Assert.Equal(5u, metaData.ImageInformations[2].ImageSize);
             }
             finally
             {
