@@ -163,8 +163,8 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
             {
                 using (Stream dumpStream = _getBinaryStreamFunc.Invoke(information.ImageType, information.ImageFile))
                 {
-                    // A null stream stops the loop, so this image and all later ones are left out.
-                    if (dumpStream == null) break;
+                    // A null stream leaves out this image only; the later ones are still written.
+                    if (dumpStream == null) continue;
 
                     using (var dumpReader = new BinaryReader(dumpStream))
                     {

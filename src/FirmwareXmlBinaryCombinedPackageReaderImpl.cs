@@ -48,7 +48,7 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
                     return (uint)dumpStream.Length;
             }
 
-            // No stream means size zero; WriteImages also stops at a null stream.
+            // No stream means size zero; WriteImages also leaves out an image with a null stream.
             return 0;
         }
     }

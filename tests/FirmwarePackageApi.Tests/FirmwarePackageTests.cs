@@ -200,7 +200,7 @@ namespace FirmwarePackageApi.Tests
         }
 
         [Fact]
-        public void ZeroSizeDeltaGetsNoRecordAndAMissingStreamStopsWriting()
+        public void ZeroSizeDeltaAndMissingStreamKeepTheOtherImages()
         {
             var files = Files(new Dictionary<string, byte[]> { ["hi.bin"] = HiData, ["delta.bin"] = new byte[0], ["rf.bin"] = RfData });
             string delta = "<ImageInformation><ImageType>64</ImageType><ImageFile>delta.bin</ImageFile></ImageInformation>";
@@ -209,8 +209,8 @@ namespace FirmwarePackageApi.Tests
             using var withDelta = Read(Build(Description(6, "x", HiEntry, delta, RfEntry), files));
             Assert.Equal(new[] { FirmwarePackageImageType.HIFirmware, FirmwarePackageImageType.RFFirmware }, withDelta.Images.Keys);
 
-            using var stopped = Read(Build(Description(6, "x", HiEntry, missing, RfEntry), files));
-            Assert.Equal(new[] { FirmwarePackageImageType.HIFirmware }, stopped.Images.Keys);
+            using var withMissing = Read(Build(Description(6, "x", HiEntry, missing, RfEntry), files));
+            Assert.Equal(new[] { FirmwarePackageImageType.HIFirmware, FirmwarePackageImageType.RFFirmware }, withMissing.Images.Keys);
         }
 
         [Fact]
