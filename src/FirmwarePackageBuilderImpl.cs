@@ -174,8 +174,8 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
 
                         WriteImage(information, fossaVersion, dumpReader);
 
-                        // A mismatch only produces a warning; ReadBytes copies at most ImageSize
-                        // bytes, and fewer if the file is shorter.
+                        // A mismatch only produces a warning; WriteImage copies at most ImageSize
+                        // bytes and pads a shorter file with zeros up to ImageSize.
                         if (dumpReader.BaseStream.Length != information.ImageSize)
                         {
                             Console.WriteLine("different size: image file({0}) and image size ({1})", dumpReader.BaseStream.Length, information.ImageSize);
@@ -206,6 +206,7 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
             _writer.Write(information.ImageSize);
             WriteVersions(information, writeBaseVersion);
             var buffer = dumpReader.ReadBytes((int)information.ImageSize);
+            Array.Resize(ref buffer, (int)information.ImageSize);
             _writer.Write(buffer);
             // The CRC follows the data and is included in the payload size as part of the
             // descriptor length.

@@ -200,17 +200,23 @@ namespace FirmwarePackageApi.Tests
         }
 
         [Fact]
-        public void ZeroSizeDeltaAndMissingStreamKeepTheOtherImages()
+        public void ZeroSizeDeltaMissingStreamAndShortFileKeepTheOtherImages()
         {
             var files = Files(new Dictionary<string, byte[]> { ["hi.bin"] = HiData, ["delta.bin"] = new byte[0], ["rf.bin"] = RfData });
             string delta = "<ImageInformation><ImageType>64</ImageType><ImageFile>delta.bin</ImageFile></ImageInformation>";
             string missing = "<ImageInformation><ImageType>16</ImageType><ImageFile>missing.bin</ImageFile></ImageInformation>";
+            string shortRf = RfEntry.Replace("</ImageInformation>", "<ImageSize>30</ImageSize></ImageInformation>");
 
             using var withDelta = Read(Build(Description(6, "x", HiEntry, delta, RfEntry), files));
             Assert.Equal(new[] { FirmwarePackageImageType.HIFirmware, FirmwarePackageImageType.RFFirmware }, withDelta.Images.Keys);
 
             using var withMissing = Read(Build(Description(6, "x", HiEntry, missing, RfEntry), files));
             Assert.Equal(new[] { FirmwarePackageImageType.HIFirmware, FirmwarePackageImageType.RFFirmware }, withMissing.Images.Keys);
+
+            // The description's size wins; a shorter file is padded with zeros.
+            using var padded = Read(Build(Description(6, "x", shortRf, HiEntry), files));
+            Assert.Equal(RfData.Concat(new byte[6]), padded.Images[FirmwarePackageImageType.RFFirmware].PayLoad);
+            Assert.Equal(HiData, padded.Images[FirmwarePackageImageType.HIFirmware].PayLoad);
         }
 
         [Fact]
