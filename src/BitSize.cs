@@ -28,11 +28,11 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
         {
             return
                 SumSizes(
-                    GetBitSizeItens(metaType)
+                    GetBitSizeItems(metaType)
                         .Where(a => bitSizeGroups.Contains(a.GroupName)).Select(a => a.Size));
         }
 
-        private static IEnumerable<BitSize> GetBitSizeItens(Type metaType)
+        private static IEnumerable<BitSize> GetBitSizeItems(Type metaType)
         {
             IEnumerable<BitSize> bp =
                 metaType.GetProperties().Select(p => p.GetCustomAttribute<BitSize>())

@@ -38,7 +38,7 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
             _reader = new BinaryReader(stream);
         }
 
-        #region parseing methods
+        #region parsing methods
 
         private FirmwarePackageImageHeader ParseHeader()
         {
@@ -69,10 +69,10 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
                     header.PkgContentType = _reader.ReadUInt32();
                 }
 
-                var inlcudedImages = _reader.ReadUInt32();
+                var includedImages = _reader.ReadUInt32();
                 // Format 1 packages always hold one HIFirmware image (bit value 2), whatever this
                 // field says.
-                header.IncludedImages = (FirmwarePackageImageType)(header.Version == 1 ? 2 : inlcudedImages);
+                header.IncludedImages = (FirmwarePackageImageType)(header.Version == 1 ? 2 : includedImages);
                 header.RFMask = _reader.ReadUInt32();
                 _reader.ReadBytes(FirmwarePackageImageHeader.GetReservedLength(header.Version));
                 header.HeaderCRC = _reader.ReadUInt32();

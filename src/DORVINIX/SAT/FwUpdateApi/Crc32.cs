@@ -8,7 +8,7 @@ namespace DORVINIX.SAT.FwUpdateApi
     {
         #region fields
 
-        private const int LookuptableSize = 256;
+        private const int LookupTableSize = 256;
         private const uint GeneratorPolynomial = 0x04C11DB7;
         /// <summary>
         /// Seed for every calculation; the reader checks against the same value, so it must match
@@ -37,9 +37,9 @@ namespace DORVINIX.SAT.FwUpdateApi
 
         private static uint[] InitLookupTable()
         {
-            uint[] table = new uint[LookuptableSize];
+            uint[] table = new uint[LookupTableSize];
 
-            for (uint i = 0; i < LookuptableSize; i++)
+            for (uint i = 0; i < LookupTableSize; i++)
             {
                 // Each entry starts from the index in the top byte, then eight shift steps apply
                 // the polynomial wherever the high bit is set.
