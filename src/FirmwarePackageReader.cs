@@ -145,9 +145,9 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
 
         private FirmwareImagePayloadWithDescriptor ReadSingleImageFromStream()
         {
-            long current = _stream.Position;
+            long start = _stream.Position;
             // Format 6 and later records carry a base version after the interface version.
-            bool bv6 = Header.Version >= 6; //Fossa
+            bool readBaseVersion = Header.Version >= 6; //Fossa
             var image = new FirmwareImagePayloadWithDescriptor
             {
                 ImageType = (FirmwarePackageImageType) _reader.ReadUInt32(),
@@ -155,7 +155,7 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
                 ImageSize = _reader.ReadUInt32(),
                 ImageVersion = ReadImageVersion(),
                 InterfaceVersion = ReadInterfaceVersion(),
-                BaseVersion = bv6 ? ReadImageVersion() : null //V6
+                BaseVersion = readBaseVersion ? ReadImageVersion() : null //V6
             };
 
             image.PayLoad = _reader.ReadBytes((int) image.ImageSize);
@@ -164,7 +164,7 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
 
             // The CRC covers the record from its type field up to, but not including, the CRC
             // itself.
-            CheckCrc(current, (int) (end - current - 4), image.CrC);
+            CheckCrc(start, (int) (end - start - 4), image.CrC);
             // CheckCrc re-read the bytes up to the CRC, so this read skips the CRC again to land
             // at the next record.
             _reader.ReadUInt32();

@@ -23,12 +23,12 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
             foreach (var imageInformationItem in metaData.ImageInformations)
             {
                 // With no file name given, the name comes from the stream the callback returns;
-                // that stream must be a FileStream, or outStream is null and Name throws.
+                // that stream must be a FileStream, or fileStream is null and Name throws.
                 if (string.IsNullOrEmpty(imageInformationItem.ImageFile))
                 {
-                    using (var outStream = getBinaryStreamFunc.Invoke(imageInformationItem.ImageType, imageInformationItem.ImageFile) as FileStream)
+                    using (var fileStream = getBinaryStreamFunc.Invoke(imageInformationItem.ImageType, imageInformationItem.ImageFile) as FileStream)
                     {
-                        imageInformationItem.ImageFile = Path.GetFileName(outStream.Name);
+                        imageInformationItem.ImageFile = Path.GetFileName(fileStream.Name);
                     }
                 }
 
