@@ -48,7 +48,7 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
         {
             // From format 6 on, the header has a content type field and each image descriptor
             // carries a base version.
-            bool fossaVersion = metaData.Version >= 6; //V6
+            bool fossaVersion = metaData.Version >= FirmwarePackageImageHeader.FirstFossaVersion; //V6
             _writer.Write(metaData.Version);
             _writer.Write(metaData.SysID);
             _writer.Write(metaData.DianaMasks);
@@ -98,7 +98,7 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
             return metaData.ImageInformations.Aggregate(0U, (current, information) => current | (uint) information.ImageType);
         }
 
-        private static readonly uint ImageCommentLength = 1024;
+        private static readonly uint ImageCommentLength = FirmwarePackageImageHeader.CommentaryLength;
 
         private void WriteComment(MetaData metaData, bool fossaVersion)
         {
@@ -134,7 +134,7 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
             Version version          = VersionBuilder.BuildVersion(imageInformation);
             Version interfaceVersion = VersionBuilder.BuildInterfaceVersion(imageInformation);
             Version baseVersion = null;
-            if (metaData.Version >= 6 && imageInformation.BaseMajorVersion > 0)
+            if (metaData.Version >= FirmwarePackageImageHeader.FirstFossaVersion && imageInformation.BaseMajorVersion > 0)
             {
                 baseVersion = VersionBuilder.BuildBaseVersion(imageInformation);
             }
@@ -158,7 +158,7 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
 
         public void WriteImages(MetaData metaData)
         {
-            bool fossaVersion = metaData.Version >= 6; //Fossa
+            bool fossaVersion = metaData.Version >= FirmwarePackageImageHeader.FirstFossaVersion; //Fossa
             foreach (var information in metaData.ImageInformations)
             {
                 using (Stream dumpStream = _getBinaryStreamFunc.Invoke(information.ImageType, information.ImageFile))

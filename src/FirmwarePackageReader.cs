@@ -58,21 +58,20 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
                 header.PayloadSize = _reader.ReadUInt32();
                 // The comment is a fixed 1024-byte block, decoded as ASCII and trimmed of its '\0'
                 // padding.
-                var commentaryString = _reader.ReadBytes(1024);
+                var commentaryString = _reader.ReadBytes(FirmwarePackageImageHeader.CommentaryLength);
                 Encoding enc = Encoding.ASCII;
                 header.Commentary = enc.GetString(commentaryString).TrimEnd('\0');
                 // Only exactly version 6 reads the content type here. The builder and the reserved
                 // length use version >= 6, which agree only while 6 is the highest version
                 // accepted.
-                if (header.Version == 6)
+                if (header.Version == FirmwarePackageImageHeader.FirstFossaVersion)
                 {
                     header.PkgContentType = _reader.ReadUInt32();
                 }
 
                 var includedImages = _reader.ReadUInt32();
-                // Format 1 packages always hold one HIFirmware image (bit value 2), whatever this
-                // field says.
-                header.IncludedImages = (FirmwarePackageImageType)(header.Version == 1 ? 2 : includedImages);
+                // Format 1 packages always hold one HIFirmware image, whatever this field says.
+                header.IncludedImages = header.Version == 1 ? FirmwarePackageImageType.HIFirmware : (FirmwarePackageImageType)includedImages;
                 header.RFMask = _reader.ReadUInt32();
                 _reader.ReadBytes(FirmwarePackageImageHeader.GetReservedLength(header.Version));
                 header.HeaderCRC = _reader.ReadUInt32();
@@ -147,7 +146,7 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
         {
             long start = _stream.Position;
             // Format 6 and later records carry a base version after the interface version.
-            bool readBaseVersion = Header.Version >= 6; //Fossa
+            bool readBaseVersion = Header.Version >= FirmwarePackageImageHeader.FirstFossaVersion; //Fossa
             var image = new FirmwareImagePayloadWithDescriptor
             {
                 ImageType = (FirmwarePackageImageType) _reader.ReadUInt32(),
