@@ -45,9 +45,8 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
 
         private static uint SumSizes(IEnumerable<uint> sizes)
         {
-            // Sums as int and casts back, so a total above int.MaxValue would wrap.
             return
-                (uint)sizes.Aggregate(0, (aggregating, current) => aggregating + (int)current);
+                sizes.Aggregate(0U, (aggregating, current) => aggregating + current);
 
         }
     }

@@ -83,8 +83,7 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
 
         private static uint CalculatePayloadSizeOfImageInformationChunks(MetaData metaData, bool fossaVersion)
         {
-            // The sum is accumulated as int, so totals above int.MaxValue wrap.
-            return (uint) metaData.ImageInformations.Aggregate(0, (aggregatedSize, information) => (int) (aggregatedSize + information.ImageSize + ImageInformationHeaderSize(fossaVersion)));
+            return metaData.ImageInformations.Aggregate(0U, (aggregatedSize, information) => aggregatedSize + information.ImageSize + ImageInformationHeaderSize(fossaVersion));
         }
 
         private static uint ImageInformationHeaderSize(bool fossaVersion)
@@ -98,7 +97,7 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
             return metaData.ImageInformations.Aggregate(0U, (current, information) => current | (uint) information.ImageType);
         }
 
-        private static readonly uint ImageCommentLength = FirmwarePackageImageHeader.CommentaryLength;
+        private const int ImageCommentLength = FirmwarePackageImageHeader.CommentaryLength;
 
         private void WriteComment(MetaData metaData, bool fossaVersion)
         {
@@ -107,7 +106,7 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
             // Appends to the metadata object, so calling this twice on the same object adds a
             // second newline.
             metaData.Commentary += NewLine;
-            int commentLength = Min(metaData.Commentary.Length, (int) ImageCommentLength);
+            int commentLength = Min(metaData.Commentary.Length, ImageCommentLength);
             metaData.Commentary.CopyTo(0, comment, 0, commentLength);
 
             // Each later part is added only while there is room, and AddComment cuts it off at the
@@ -151,7 +150,7 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
         {
             // Copies only what fits in the space left and returns the new fill length, which never
             // exceeds ImageCommentLength.
-            int commentLength = Min(newComment.Length, (int) ImageCommentLength - currentCommentLength);
+            int commentLength = Min(newComment.Length, ImageCommentLength - currentCommentLength);
             newComment.CopyTo(0, comment, currentCommentLength, commentLength);
             return currentCommentLength + commentLength;
         }
