@@ -138,12 +138,10 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
                 baseVersion = VersionBuilder.BuildBaseVersion(imageInformation);
             }
 
-            string imageComment = $"{imageInformation.ImageType}: {version}" +
-                                  (imageInformation.InterfaceVersion <= 0 ? "" : $", Interface: {interfaceVersion}") +
-                                  (baseVersion == null ? "" : $", Base: {baseVersion}") +
-                                  $" ({imageInformation.ImageSize}){NewLine}";
-
-            return imageComment;
+            return $"{imageInformation.ImageType}: {version}" +
+                   (imageInformation.InterfaceVersion <= 0 ? "" : $", Interface: {interfaceVersion}") +
+                   (baseVersion == null ? "" : $", Base: {baseVersion}") +
+                   $" ({imageInformation.ImageSize}){NewLine}";
         }
 
         private static int AddComment(string newComment, int currentCommentLength, char[] comment)
@@ -222,8 +220,7 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
             // stream.
             var streamReader = new BinaryReader(_outStream);
             var buffer = streamReader.ReadBytes(crcLength);
-            var crc32 = new Crc32();
-            return crc32.Calc(buffer);
+            return new Crc32().Calc(buffer);
         }
 
         private void WriteVersions(ImageInformation info, bool writeBaseVersion)

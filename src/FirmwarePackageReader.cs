@@ -58,9 +58,7 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
                 header.PayloadSize = _reader.ReadUInt32();
                 // The comment is a fixed 1024-byte block, decoded as ASCII and trimmed of its '\0'
                 // padding.
-                var commentaryString = _reader.ReadBytes(FirmwarePackageImageHeader.CommentaryLength);
-                Encoding enc = Encoding.ASCII;
-                header.Commentary = enc.GetString(commentaryString).TrimEnd('\0');
+                header.Commentary = Encoding.ASCII.GetString(_reader.ReadBytes(FirmwarePackageImageHeader.CommentaryLength)).TrimEnd('\0');
                 // Only exactly version 6 reads the content type here. The builder and the reserved
                 // length use version >= 6, which agree only while 6 is the highest version
                 // accepted.
@@ -199,9 +197,7 @@ namespace DORVINIX.SAT.Alnedex.FirmwarePackageApi
 
         private void CheckCrc(byte[] buffer, uint storedCrc)
         {
-            var crc = new DORVINIX.SAT.FwUpdateApi.Crc32();
-
-            uint crcCalculated = crc.Calc(buffer);
+            uint crcCalculated = new DORVINIX.SAT.FwUpdateApi.Crc32().Calc(buffer);
 
             if (storedCrc != crcCalculated)
             {
